@@ -9,6 +9,15 @@ namespace ZenlaTor
 
 
 
+	/// <summary>
+	/// Kind of a log entry written by ErrorHelper.
+	/// </summary>
+	public enum LogType
+	{
+		Error,
+		Info
+	}
+
 	public class ErrorHelper
 	{
 		public ErrorHelper()
