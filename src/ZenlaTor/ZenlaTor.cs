@@ -57,6 +57,11 @@ namespace ZenlaTor
         private Dictionary<string, string> UNCToLogicalPath;
 
         /// <summary>
+        /// Watchers of the share folders met so far, each queues the files created or changed in its folder
+        /// </summary>
+        private Dictionary<string, FileSystemWatcher> _folderWatchers = new Dictionary<string, FileSystemWatcher>();
+
+        /// <summary>
         /// Installer calls this method
         /// </summary>
         public ZenlaTor()
@@ -135,6 +140,15 @@ namespace ZenlaTor
                             fixedRootPath = @"\\" + _config.Value.ServerName + @"\" + fixedRootPath;
                         }
                         DirectoryInfo dirInfo = new DirectoryInfo(ConvertLongPath(fixedRootPath));
+                        if (dirInfo.Exists && !_folderWatchers.ContainsKey(dirInfo.FullName))
+                        {
+                            //the closing separator lets the watcher follow a share folder that is a link
+                            var folderWatcher = new FileSystemWatcher(dirInfo.FullName + Path.DirectorySeparatorChar) { IncludeSubdirectories = true };
+                            folderWatcher.Created += FolderChanged;
+                            folderWatcher.Changed += FolderChanged;
+                            folderWatcher.EnableRaisingEvents = true;
+                            _folderWatchers.Add(dirInfo.FullName, folderWatcher);
+                        }
                         FindFilesInFolder(dirInfo);
                     }
                 }

@@ -62,15 +62,16 @@ namespace ZenlaTor.Tests
         }
 
         /// <summary>
-        /// Writes a file in the share folder and, unless stream is null, its classification stream
+        /// Writes, unless stream is null, a classification stream and then its file in the share folder:
+        /// a watched folder queues the file as soon as it is written
         /// </summary>
         /// <returns>path of the file</returns>
         internal string Classify(string relativePath, string stream)
         {
             var path = Path.Combine(ShareFolder, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "content");
             if (stream != null) File.WriteAllText(path + ":" + StreamName, stream);
+            File.WriteAllText(path, "content");
             return path;
         }
 
