@@ -139,7 +139,7 @@ def to_sqlite(tokens):
 
 
 def object_id(name):
-    return None if name is None else re.split(r"\.", name)[-1].strip("[]")
+    return None if name is None else name.split(".")[-1].strip("[]")
 
 
 class Database:
@@ -233,8 +233,8 @@ def result_tokens(results):
     return b"".join(out) or done(0)
 
 
-LOGIN_ACK = b_varchar("ZenlaTor SQL stand-in")
-LOGIN_ACK = struct.pack("<BHB", 0xAD, 1 + 4 + len(LOGIN_ACK) + 4, 0x01) + bytes([0x74, 0, 0, 0x04]) + LOGIN_ACK + bytes([15, 0, 0x07, 0xD0]) + done(0)
+PROGRAM_NAME = b_varchar("ZenlaTor SQL stand-in")
+LOGIN_ACK = struct.pack("<BHB", 0xAD, 1 + 4 + len(PROGRAM_NAME) + 4, 0x01) + bytes([0x74, 0, 0, 0x04]) + PROGRAM_NAME + bytes([15, 0, 0x07, 0xD0]) + done(0)
 PRELOGIN = bytes([0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 0x02])
 
 

@@ -23,9 +23,7 @@ namespace ZenlaTor.Tests
                 var b = scan.Classify("sub/b.txt", "<ps><p><n>IBAN</n><rl>1</rl><c>4</c></p></ps>");
                 var apostrophe = scan.Classify("o'neil.txt", "<ps><p><n>SSN</n><rl>2</rl><c>1</c></p></ps>");
                 scan.Classify("plain.txt", null);
-                Directory.CreateDirectory("/?/UNC/" + scan.Server + "/Other");
-                File.WriteAllText("/?/UNC/" + scan.Server + "/Other/other.txt", "content");
-                File.WriteAllText("/?/UNC/" + scan.Server + "/Other/other.txt:" + ScanEnvironment.StreamName, "<ps><p><n>SSN</n><rl>3</rl><c>1</c></p></ps>");
+                scan.Classify("../Other/other.txt", "<ps><p><n>SSN</n><rl>3</rl><c>1</c></p></ps>");
 
                 scan.Run.Start();
                 ServiceRun.WaitFor(() => scan.Query("select count(*) from RiskAnalysis")[0][0] == "4"
