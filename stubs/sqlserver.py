@@ -68,9 +68,9 @@ def parse_statement(tokens, i):
         end = closing(tokens, i + 1)
         query = tokens[i + 2:end]
         then, i = parse_statement(tokens, end + 1)
-        otherwise = None
-        if i < len(tokens) and tokens[i][2] == "ELSE":
-            otherwise, i = parse_statement(tokens, i + 1)
+        otherwise, j = None, i + 1 if i < len(tokens) and tokens[i][2] == ";" else i
+        if j < len(tokens) and tokens[j][2] == "ELSE":
+            otherwise, i = parse_statement(tokens, j + 1)
         return ("if", negate, query, then, otherwise), i
     if word == "BEGIN":
         if i + 1 < len(tokens) and tokens[i + 1][2] == "TRY":
