@@ -27,8 +27,7 @@ namespace ZenlaTor.Tests
                 scan.Classify("bad.txt", "<ps><p><n>SSN</n><rl>3</rl>");
 
                 scan.Run.Start();
-                ServiceRun.WaitFor(() => scan.Query("select count(*) from RiskAnalysis")[0][0] == "2"
-                    && Directory.GetFiles(scan.Run.Folder, "*.dag", SearchOption.AllDirectories).Length == 0, 60, "two rows and no cache file");
+                scan.WaitForUpload(2);
                 Assert.Equal(new[] { new[] { good, "Email", scan.Server }, new[] { leftOver, "Passport", scan.Server } },
                     scan.Query("select FilePath, ClassificationType, FileServer from RiskAnalysis order by FilePath"));
                 var log = XDocument.Load(Directory.GetFiles(Path.Combine(scan.Run.ProgramData, "SysazoAuditSuite", "ErrorLog", "ZenlaTor"), "*.log").Single());

@@ -76,6 +76,15 @@ namespace ZenlaTor.Tests
         }
 
         /// <summary>
+        /// Waits, at most 60 seconds, until RiskAnalysis holds the given number of rows and no cache file is left
+        /// </summary>
+        internal void WaitForUpload(int rows)
+        {
+            ServiceRun.WaitFor(() => Query("select count(*) from RiskAnalysis")[0][0] == rows.ToString()
+                && Directory.GetFiles(Run.Folder, "*.dag", SearchOption.AllDirectories).Length == 0, 60, rows + " rows and no cache file");
+        }
+
+        /// <summary>
         /// Runs a query through the SQL Server stand-in, every value as a string
         /// </summary>
         internal List<string[]> Query(string sql)

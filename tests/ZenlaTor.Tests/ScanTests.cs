@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -26,8 +25,7 @@ namespace ZenlaTor.Tests
                 scan.Classify("../Other/other.txt", "<ps><p><n>SSN</n><rl>3</rl><c>1</c></p></ps>");
 
                 scan.Run.Start();
-                ServiceRun.WaitFor(() => scan.Query("select count(*) from RiskAnalysis")[0][0] == "4"
-                    && Directory.GetFiles(scan.Run.Folder, "*.dag", SearchOption.AllDirectories).Length == 0, 60, "four rows and no cache file");
+                scan.WaitForUpload(4);
 
                 var expected = new[] { new[] { a, "Credit Card", "2" }, new[] { a, "SSN", "3" }, new[] { apostrophe, "SSN", "2" }, new[] { b, "IBAN", "1" } }
                     .Select(r => new[] { r[0], r[1], r[2], scan.Server, Md5(r[1] + r[0] + scan.Server) }).ToList();
