@@ -121,7 +121,7 @@ namespace ZenlaTor
                                 using (XmlReader reader1 = new XmlTextReader(new StringReader((reader[0]).ToString())))
                                 {
                                     Profile profile1 = (Profile)xs.Deserialize(reader1);
-                                    List<ShareFolder> shareFols = profile1.DataSet.ShareFolders.Where(itm => itm.Server == ServerName).ToList();
+                                    List<ShareFolder> shareFols = profile1.DataSet.ShareFolders?.Where(itm => itm.Server == ServerName).ToList();
                                     if (shareFols != null)
                                     {
                                         foreach (ShareFolder shareFol in shareFols)

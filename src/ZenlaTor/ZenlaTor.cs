@@ -104,19 +104,20 @@ namespace ZenlaTor
 
         internal void FolderChanged(object sender, FileSystemEventArgs e)
         {
-            if (File.Exists(e.FullPath) && !_lstFilesToRead.Value.Any(itm => itm == e.FullPath))
+            if (File.Exists(e.FullPath))
             {
                 lock (_lstFilesToRead.Value)
                 {
-                    _lstFilesToRead.Value.Enqueue(e.FullPath);
+                    if (!_lstFilesToRead.Value.Any(itm => itm == e.FullPath))
+                        _lstFilesToRead.Value.Enqueue(e.FullPath);
                 }
             }
         }
         private void LoadInitialCacheFiles()
         {
-            if (Directory.Exists(Common.ExecutionPath + "\\" + "Cache"))
+            if (Directory.Exists(Common.ExecutionPath + "\\" + "cache"))
             {
-                foreach (string filePath in Directory.GetFiles(Common.ExecutionPath + "\\" + "Cache", "*.dag"))
+                foreach (string filePath in Directory.GetFiles(Common.ExecutionPath + "\\" + "cache", "*.dag"))
                 {
                     lock (_insertQueryWaitingList.Value)
                     {
@@ -486,7 +487,8 @@ namespace ZenlaTor
                                     }
                                     catch
                                     {
-                                        //whatever the case, consume the error and don't commit
+                                        //whatever the case, consume the error and don't commit: the batch goes again with the next one
+                                        intCounter = 1;
                                     }
                                 }
                             }
@@ -587,7 +589,15 @@ namespace ZenlaTor
                             if (_exit) break;
                             
                             //open if the connection is closed
-                            if (destinationConn.State != ConnectionState.Open) destinationConn.Open();
+                            try
+                            {
+                                if (destinationConn.State != ConnectionState.Open) destinationConn.Open();
+                            }
+                            catch (Exception ex)
+                            {
+                                _errorHelper.Value.WriteLog(LogType.Error, "ZenlaTor", "SqlHelper", DateTime.Now, ex.Message, ex.StackTrace);
+                                break;
+                            }
                             string cacheFilePath = string.Empty;
                             lock (_insertQueryWaitingList.Value) cacheFilePath = _insertQueryWaitingList.Value.Dequeue();
                             sqlComm.CommandText = string.Format(@"if not Exists(select FileServer from ServerDetails where fileServer= '{0}')
@@ -627,6 +637,7 @@ namespace ZenlaTor
                             }
 
                             sqlComm.CommandText = GetQuery(cacheFilePath, sqlComm);
+                            bool written = true;
                             try
                             {
                                 sqlComm.ExecuteNonQuery();
@@ -634,10 +645,12 @@ namespace ZenlaTor
                             catch (Exception ex)
                             {
                                 _errorHelper.Value.WriteLog(LogType.Error, "ZenlaTor", "SqlHelper", DateTime.Now, ex.Message, ex.StackTrace);
+                                //keep the cache file for the next start unless it had nothing left to write
+                                written = string.IsNullOrEmpty(sqlComm.CommandText);
                             }
                             sqlComm.Dispose();
 
-                            if (File.Exists(cacheFilePath)) File.Delete(cacheFilePath);
+                            if (written && File.Exists(cacheFilePath)) File.Delete(cacheFilePath);
                             GC.Collect();
                         }
                     }

@@ -20,8 +20,8 @@ namespace ZenlaTor.Tests
             using (var scan = new ScanEnvironment())
             {
                 var leftOver = @"\\" + scan.Server + @"\Finance\old.txt";
-                Directory.CreateDirectory(Path.Combine(scan.Run.Folder, "Cache"));
-                File.WriteAllText(Path.Combine(scan.Run.Folder, "Cache", "left.dag"),
+                Directory.CreateDirectory(Path.Combine(scan.Run.Folder, "cache"));
+                File.WriteAllText(Path.Combine(scan.Run.Folder, "cache", "left.dag"),
                     "<ps><fp>" + leftOver + "</fp><lmdt>NULL</lmdt><lat>2026_12_01_10_00_00_AM</lat><p><n>Passport</n><rl>2</rl><c>1</c></p></ps>" + Environment.NewLine);
                 var good = scan.Classify("good.txt", "<ps><p><n>Email</n><rl>1</rl><c>7</c></p></ps>");
                 scan.Classify("bad.txt", "<ps><p><n>SSN</n><rl>3</rl>");

@@ -9,8 +9,8 @@ using System.Net.Sockets;
 namespace ZenlaTor.Tests
 {
     /// <summary>
-    /// What a scan needs, set up as the README does: the SQL Server stand-in with Database.sql and two profiles,
-    /// one for a server of the test's own and one for another server, configuration.dat from the installer
+    /// What a scan needs, set up as the README does: the SQL Server stand-in with Database.sql and three profiles,
+    /// one with no share folder, one for a server of the test's own and one for another server, configuration.dat from the installer
     /// stand-in, and the share folder of the test's server under /?/UNC/
     /// </summary>
     internal sealed class ScanEnvironment : IDisposable
@@ -28,7 +28,7 @@ namespace ZenlaTor.Tests
             Directory.CreateDirectory(ShareFolder);
 
             var profiles = Path.Combine(Run.Folder, "profiles.sql");
-            File.WriteAllText(profiles, Profile("Finance", Server) + Profile("Other", "OTHERSERVER"));
+            File.WriteAllText(profiles, "INSERT INTO tblProfileInfo (profiledata) VALUES (N'<profile><name>Empty</name><dataset><username>user</username></dataset></profile>')\n" + Profile("Finance", Server) + Profile("Other", "OTHERSERVER"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             _port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -105,6 +105,15 @@ namespace ZenlaTor.Tests
                 }
             }
             return rows;
+        }
+
+        /// <summary>
+        /// Stops the SQL Server stand-in, as when the database goes offline
+        /// </summary>
+        internal void StopDatabase()
+        {
+            _sqlServer.Kill();
+            _sqlServer.WaitForExit();
         }
 
         public void Dispose()

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,7 +12,8 @@ namespace ZenlaTor.Tests
 
         /// <summary>
         /// Jobs 2 to 5: the files of this server's share folder, and only those, become one RiskAnalysis row per pattern,
-        /// with FileAccessRef and ServerDetails filled and no cache file left; a changed risk level updates its row
+        /// with FileAccessRef and ServerDetails filled and no cache file left; a changed risk level updates its row;
+        /// a cache file that the offline database did not take stays for the next start
         /// </summary>
         [Fact]
         public void ScansTheServersSharesAndUploadsOneRowPerPattern()
@@ -40,6 +42,12 @@ namespace ZenlaTor.Tests
                 expected[1][2] = "4";
                 Assert.Equal(expected, scan.Query(RowsQuery));
                 Assert.Equal("4", scan.Query("select count(*) from FileAccessRef")[0][0]);
+
+                scan.StopDatabase();
+                scan.Classify("c.txt", "<ps><p><n>SSN</n><rl>1</rl><c>1</c></p></ps>");
+                ServiceRun.WaitFor(() => scan.Run.Output.Contains("Method: SqlHelper"), 30, "the failed upload");
+                Assert.Equal(0, scan.Run.Stop());
+                Assert.Single(Directory.GetFiles(scan.Run.Folder, "*.dag", SearchOption.AllDirectories));
             }
         }
 

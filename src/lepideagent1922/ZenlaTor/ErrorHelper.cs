@@ -73,6 +73,7 @@ namespace ZenlaTor
 			}
 			set
 			{
+				CurrentLogFilePath = Path.Combine(value, CurrentLogFilePath.Substring(DefaultLoggerPath.Length));
 				DefaultLoggerPath = value;
 			}
 		}
