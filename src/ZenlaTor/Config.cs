@@ -118,16 +118,16 @@ namespace ZenlaTor
                             while (reader.Read())
                             {
                                 XmlSerializer xs = new XmlSerializer(typeof(Profile));
-                                using (XmlReader reader1 = new XmlTextReader(new StringReader((reader[0]).ToString())))
+                                using (XmlReader xmlReader = new XmlTextReader(new StringReader(reader[0].ToString())))
                                 {
-                                    Profile profile1 = (Profile)xs.Deserialize(reader1);
-                                    List<ShareFolder> shareFols = profile1.DataSet.ShareFolders?.Where(itm => itm.Server == ServerName).ToList();
+                                    Profile profile = (Profile)xs.Deserialize(xmlReader);
+                                    List<ShareFolder> shareFols = profile.DataSet.ShareFolders?.Where(itm => itm.Server == ServerName).ToList();
                                     if (shareFols != null)
                                     {
                                         foreach (ShareFolder shareFol in shareFols)
                                         {
-                                            UserName = profile1.DataSet.UserName;
-                                            Password = profile1.DataSet.Password;
+                                            UserName = profile.DataSet.UserName;
+                                            Password = profile.DataSet.Password;
                                             if (DatasetPath.Find(itm => itm.Item1 == shareFol.FolderPath) == null)
                                             {
                                                 DatasetPath.Add(new Tuple<string, string>(shareFol.FolderPath, shareFol.Server));

@@ -277,8 +277,7 @@ namespace ZenlaTor
                         else
                             classificationTimeStr = "NULL";
                         var fileLastAccessedTime = File.GetLastAccessTimeUtc(filePath);
-                        string lastAccessedTimeStr = string.Empty;
-                        lastAccessedTimeStr = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", fileLastAccessedTime.ToString("yyyy"), fileLastAccessedTime.ToString("MM"), fileLastAccessedTime.ToString("dd"), fileLastAccessedTime.ToString("HH"), fileLastAccessedTime.ToString("mm"), fileLastAccessedTime.ToString("ss"), fileLastAccessedTime.ToString("tt"));
+                        string lastAccessedTimeStr = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", fileLastAccessedTime.ToString("yyyy"), fileLastAccessedTime.ToString("MM"), fileLastAccessedTime.ToString("dd"), fileLastAccessedTime.ToString("HH"), fileLastAccessedTime.ToString("mm"), fileLastAccessedTime.ToString("ss"), fileLastAccessedTime.ToString("tt"));
                         string u2lPath = TranslateUncToLogicalPath(filePath);
                         var appendString = string.Format("<ps><fp>{0}</fp><lmdt>{1}</lmdt><lat>{2}</lat>", u2lPath, classificationTimeStr, lastAccessedTimeStr);
                         interimFileContent += fsrmClassificationResult.Replace("<ps>", appendString) + Environment.NewLine;
@@ -356,8 +355,8 @@ namespace ZenlaTor
                 }
 
                 ManagementScope scope = new ManagementScope(@"\\" + uncPathParts[2] + @"\root\cimv2");
-                string str = @"\\\\" + uncPathParts[2] + @"\\" + uncPathParts[3].Replace("'", @"\'");
-                SelectQuery sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + str + @"'");
+                string sharePath = @"\\\\" + uncPathParts[2] + @"\\" + uncPathParts[3].Replace("'", @"\'");
+                SelectQuery sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + sharePath + @"'");
                 ManagementObjectSearcher mos = new ManagementObjectSearcher(scope, sq);
                 ManagementObjectCollection moc = null;
                 try
@@ -376,7 +375,7 @@ namespace ZenlaTor
                     connectionOptions.Username = _config.Value.UserName;
                     connectionOptions.Password = Common.DecryptString(_config.Value.Password);
                     scope.Options = connectionOptions;
-                    sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + str + @"'");
+                    sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + sharePath + @"'");
                     mos = new ManagementObjectSearcher(scope, sq);
                     bool state = false;
                     try
@@ -401,7 +400,7 @@ namespace ZenlaTor
                         }
                         connectionOptions.Username = userName;
                         scope.Options = connectionOptions;
-                        sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + str + @"'");
+                        sq = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncPathParts[3].Replace("'", @"\'") + @"' or Name = '" + sharePath + @"'");
                         mos = new ManagementObjectSearcher(scope, sq);
                         moc = mos.Get();
                     }
@@ -425,9 +424,8 @@ namespace ZenlaTor
                 UNCToLogicalPath.Add(uncPathParts[3], logicalPathbkp);
                 return logicalPath;
             }
-            catch (Exception ex)
+            catch
             {
-                _ = ex.Message;
                 return uncPath;
             }
 
@@ -518,9 +516,8 @@ namespace ZenlaTor
                     var ctParts = patterns.LastModificationTime.Split('_');
                     classificationTime = string.Format("{0}-{1}-{2} {3}:{4}:{5}", ctParts[0], ctParts[1], ctParts[2], ctParts[3], ctParts[4], ctParts[5]);
                 }
-                var lastAccessedTime = string.Empty;
                 var lstAccessParts = patterns.LastAccessedTime.Split('_');
-                lastAccessedTime = string.Format("{0}-{1}-{2} {3}:{4}:{5}", lstAccessParts[0], lstAccessParts[1], lstAccessParts[2], lstAccessParts[3], lstAccessParts[4], lstAccessParts[5]);
+                var lastAccessedTime = string.Format("{0}-{1}-{2} {3}:{4}:{5}", lstAccessParts[0], lstAccessParts[1], lstAccessParts[2], lstAccessParts[3], lstAccessParts[4], lstAccessParts[5]);
                 string resourceKey = pattern.Name + patterns.FilePath + _config.Value.ServerName;
                 string resourceKeyLength = resourceKey.Length.ToString();
                 string hashedKey = MD5Hash(resourceKey);
@@ -577,8 +574,8 @@ namespace ZenlaTor
         {
             while (!_exit)
             {
-                SqlConnectionStringBuilder conCad = new System.Data.SqlClient.SqlConnectionStringBuilder(_config.Value.DestinationDbConnectionString);
-                using (SqlConnection destinationConn = new System.Data.SqlClient.SqlConnection(conCad.ConnectionString.Replace(@"Integrated Security=True", @"Integrated Security=SSPI").TrimEnd(';') + @";Connection TimeOut=300"))
+                SqlConnectionStringBuilder connectionStringBuilder = new SqlConnectionStringBuilder(_config.Value.DestinationDbConnectionString);
+                using (SqlConnection destinationConn = new SqlConnection(connectionStringBuilder.ConnectionString.Replace(@"Integrated Security=True", @"Integrated Security=SSPI").TrimEnd(';') + @";Connection TimeOut=300"))
                 {
                     while (_insertQueryWaitingList.Value.Count > 0)
                     {
