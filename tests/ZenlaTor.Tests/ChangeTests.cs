@@ -10,7 +10,7 @@ namespace ZenlaTor.Tests
     public class ChangeTests
     {
         /// <summary>
-        /// Jobs 6, 7 and 9 in one run: a cache file left by an earlier run is uploaded at start and deleted; a stream that
+        /// In one run: a cache file left by an earlier run is uploaded at start and deleted; a stream that
         /// is not valid XML leaves an error entry naming GetQuery while the other rows are written; and, before the
         /// 60-second tick, a rewritten configuration.dat is reloaded and a file created in the watched share folder is queued
         /// </summary>

@@ -11,7 +11,7 @@ namespace ZenlaTor.Tests
         private const string RowsQuery = "select FilePath, ClassificationType, PropertyValue, FileServer, Reserved1 from RiskAnalysis order by FilePath, ClassificationType";
 
         /// <summary>
-        /// Jobs 2 to 5: the files of this server's share folder, and only those, become one RiskAnalysis row per pattern,
+        /// The files of this server's share folder, and only those, become one RiskAnalysis row per pattern,
         /// with FileAccessRef and ServerDetails filled and no cache file left; a changed risk level updates its row;
         /// a cache file that the offline database did not take stays for the next start
         /// </summary>

@@ -5,7 +5,7 @@ namespace ZenlaTor.Tests
     public class ServiceTests
     {
         /// <summary>
-        /// Jobs 1 and 8: the service starts under the host, sets its start type through SC, and stops on kill
+        /// The service starts under the host, sets its start type through SC, and stops on kill
         /// </summary>
         [Fact]
         public void StartsThroughScAndStopsOnKill()
