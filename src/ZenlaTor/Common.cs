@@ -88,8 +88,6 @@ namespace ZenlaTor
 			{
 				sb1.Append(c);
 			}
-			byte[] b = Encoding.Unicode.GetBytes(sb1.ToString());
-			byte[] converted = Encoding.Convert(Encoding.Default, Encoding.Unicode, b);
 			return sb1.ToString();
 		}
 
