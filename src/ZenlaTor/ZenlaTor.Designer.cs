@@ -50,7 +50,7 @@ namespace ZenlaTor
             // 
             this.bgWorkerSqlHelper.WorkerSupportsCancellation = true;
             this.bgWorkerSqlHelper.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bgWorkerSqlHelper_DoWork);
-            //  Name
+            // ZenlaTor
             this.ServiceName = "ZenlaTor";
             ((System.ComponentModel.ISupportInitialize)(this.configWatcher)).EndInit();
 
